@@ -3,7 +3,6 @@ using NEACSignLib.Certificates;
 using dalbeLix.Certificates;
 using dalbeLix.Common;
 using dalbeLix.Forms;
-using dalbeLix.Helpers;
 using dalbeLix.Service;
 using System;
 using System.Collections.Generic;

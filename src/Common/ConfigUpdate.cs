@@ -1,0 +1,7 @@
+namespace dalbeLix.Common
+{
+    public class ConfigUpdate
+    {
+        public bool updateauto { get; set; }
+    }
+}
