@@ -46,21 +46,31 @@ namespace dalbeLix.Tests
         }
 
         [Fact]
-        public void Cors_answers_preflight_and_marks_post()
+        public void Cors_answers_preflight_and_marks_post_only_for_listed_origins()
         {
-            var preflight = new HttpRequestMessage(HttpMethod.Options, "SignHash");
-            preflight.Headers.Add("Origin", "http://example.test");
-            preflight.Headers.Add("Access-Control-Request-Method", "POST");
-            preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
+            var preflight = Preflight("http://localhost");
             HttpResponseMessage response = fixture.Client.SendAsync(preflight).Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("content-type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+            Assert.False(fixture.Client.SendAsync(Preflight("http://example.test")).Result.Headers.Contains("Access-Control-Allow-Origin"));
 
-            var post = new HttpRequestMessage(HttpMethod.Post, "GetCert") { Content = new StringContent("") };
-            post.Headers.Add("Origin", "http://example.test");
-            Assert.Equal("*", fixture.Client.SendAsync(post).Result.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            foreach (string origin in new[] { "http://localhost", "http://example.test" })
+            {
+                var post = new HttpRequestMessage(HttpMethod.Post, "GetCert") { Content = new StringContent("") };
+                post.Headers.Add("Origin", origin);
+                Assert.Equal(origin == "http://localhost", fixture.Client.SendAsync(post).Result.Headers.Contains("Access-Control-Allow-Origin"));
+            }
+        }
+
+        static HttpRequestMessage Preflight(string origin)
+        {
+            var preflight = new HttpRequestMessage(HttpMethod.Options, "SignHash");
+            preflight.Headers.Add("Origin", origin);
+            preflight.Headers.Add("Access-Control-Request-Method", "POST");
+            preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
+            return preflight;
         }
 
         [Fact]

@@ -8,5 +8,6 @@ namespace dalbeLix.Common
     {
         public static string linkCaCert = ConfigurationManager.AppSettings["linkCaCert"];
         public static List<X509Certificate2> listCaCert = new List<X509Certificate2>();
+        public static string corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
     }
 }

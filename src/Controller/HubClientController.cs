@@ -20,7 +20,7 @@ using System.Windows.Forms;
 
 namespace dalbeLix.Controller
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
+    [EnableCorsSetting]
     public class HubClientController : ApiController
     {
         static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
