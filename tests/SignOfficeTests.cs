@@ -56,6 +56,12 @@ namespace dalbeLix.Tests
                 }
             }
 
+            // A file the user did not pick in getFileLocal is not read.
+            string otherPath = Path.Combine(fixture.Dir, "other.docx");
+            File.WriteAllBytes(otherPath, docx.ToArray());
+            result = fixture.Post("signooxml", new { serinumber = fixture.User.SerialNumber, filePath = otherPath });
+            Assert.Equal(500, (int)result["status"]);
+            Assert.Null((string)result["data"]);
             result = fixture.Post("signooxml", new { serinumber = "0BADC0DE", dataFile = "" });
             Assert.Equal(301, (int)result["status"]);
         }

@@ -1,5 +1,6 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using dalbeLix.Common;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Drawing;
@@ -39,6 +40,7 @@ namespace dalbeLix.Tests
                 png = Convert.ToBase64String(stream.ToArray());
             }
 
+            nConst.listFileLocal.Add(pdfPath);
             JObject result = fixture.Post("signpdf", new
             {
                 serinumber = fixture.User.SerialNumber,
@@ -60,6 +62,12 @@ namespace dalbeLix.Tests
             }
             Assert.True(fields.SignatureCoversWholeDocument("Sig2"));
 
+            // A file the user did not pick in getFileLocal is not read.
+            string otherPath = Path.Combine(fixture.Dir, "other.pdf");
+            File.Copy(pdfPath, otherPath);
+            result = fixture.Post("signpdf", new { serinumber = fixture.User.SerialNumber, filePath = otherPath, sig = new object[] { new { type = 5, page = 1 } } });
+            Assert.Equal(500, (int)result["status"]);
+            Assert.Null((string)result["data"]);
             result = fixture.Post("signpdf", new { serinumber = "0BADC0DE", dataFile = "", sig = new object[0] });
             Assert.Equal(301, (int)result["status"]);
         }

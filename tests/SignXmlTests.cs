@@ -1,3 +1,4 @@
+using dalbeLix.Common;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -23,6 +24,7 @@ namespace dalbeLix.Tests
         {
             string xmlPath = Path.Combine(fixture.Dir, "hoadon.xml");
             File.WriteAllText(xmlPath, "<HDon><DLHDon Id=\"data\"><TTChung><SHDon>15</SHDon></TTChung><NDHDon><Ten>Công ty A</Ten></NDHDon></DLHDon><DSCKS><NBan/><NMua/></DSCKS></HDon>");
+            nConst.listFileLocal.Add(xmlPath);
             JObject result = fixture.Post("signxml", new { serinumber = fixture.User.SerialNumber, filePath = xmlPath, dataBV = new[] { "DLHDon" }, cks = "DSCKS/NBan" });
             Assert.True(200 == (int)result["status"], (string)result["message"]);
 
@@ -34,6 +36,12 @@ namespace dalbeLix.Tests
             doc.SelectSingleNode("//SHDon").InnerText = "16";
             Assert.False(Verify(doc, signature));
 
+            // A file the user did not pick in getFileLocal is not read.
+            string otherPath = Path.Combine(fixture.Dir, "other.xml");
+            File.Copy(xmlPath, otherPath);
+            result = fixture.Post("signxml", new { serinumber = fixture.User.SerialNumber, filePath = otherPath, dataBV = new[] { "DLHDon" }, cks = "DSCKS/NBan" });
+            Assert.Equal(500, (int)result["status"]);
+            Assert.Null((string)result["data"]);
             result = fixture.Post("signxml", new { serinumber = fixture.User.SerialNumber, dataFile = Convert.ToBase64String(Encoding.UTF8.GetBytes("<HDon/>")), dataBV = new[] { "HDon" }, cks = "DSCKS" });
             Assert.Equal(500, (int)result["status"]);
             result = fixture.Post("signxml", new { serinumber = "0BADC0DE", dataBV = new[] { "DLHDon" }, cks = "DSCKS/NBan" });

@@ -9,5 +9,6 @@ namespace dalbeLix.Common
         public static string linkCaCert = ConfigurationManager.AppSettings["linkCaCert"];
         public static List<X509Certificate2> listCaCert = new List<X509Certificate2>();
         public static string corsOrigins = ConfigurationManager.AppSettings["corsOrigins"];
+        public static List<string> listFileLocal = new List<string>();
     }
 }

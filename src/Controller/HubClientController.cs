@@ -198,6 +198,8 @@ namespace dalbeLix.Controller
 
                 if (signPdfRequest.filePath != null && signPdfRequest.filePath != "")
                 {
+                    if (!nConst.listFileLocal.Contains(signPdfRequest.filePath))
+                        throw new Exception(nExceptions.InputFileNotSelected);
                     string dataPdfBase64Read = Convert.ToBase64String(File.ReadAllBytes(signPdfRequest.filePath));
                     signPdfRequest.dataFile = dataPdfBase64Read;
                 }
@@ -303,6 +305,8 @@ namespace dalbeLix.Controller
 
                 if (signOfficeRequest.filePath != null && signOfficeRequest.filePath != "")
                 {
+                    if (!nConst.listFileLocal.Contains(signOfficeRequest.filePath))
+                        throw new Exception(nExceptions.InputFileNotSelected);
                     string dataPdfBase64Read = Convert.ToBase64String(File.ReadAllBytes(signOfficeRequest.filePath));
                     signOfficeRequest.dataFile = dataPdfBase64Read;
                 }
@@ -385,6 +389,8 @@ namespace dalbeLix.Controller
 
                 if (signXmlRequest.filePath != null && signXmlRequest.filePath != "")
                 {
+                    if (!nConst.listFileLocal.Contains(signXmlRequest.filePath))
+                        throw new Exception(nExceptions.InputFileNotSelected);
                     string xmlContent = File.ReadAllText(signXmlRequest.filePath);
                     string dataXmlBase64Read = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlContent));
                     signXmlRequest.dataFile = dataXmlBase64Read;
@@ -417,10 +423,12 @@ namespace dalbeLix.Controller
             string selectedFilePath = null;
             Thread openFileThread = new Thread(() =>
             {
-                OpenFileDialog openFileDialog = new OpenFileDialog();
-                if (openFileDialog.ShowDialog() == DialogResult.OK)
+                using (OpenFileDialog openFileDialog = new OpenFileDialog())
                 {
-                    selectedFilePath = openFileDialog.FileName;
+                    if (openFileDialog.ShowDialog() == DialogResult.OK)
+                    {
+                        selectedFilePath = openFileDialog.FileName;
+                    }
                 }
             });
             openFileThread.SetApartmentState(ApartmentState.STA);
@@ -433,6 +441,7 @@ namespace dalbeLix.Controller
                 response.status = 200;
                 response.message = "Chọn file thành công";
                 response.data = selectedFilePath;
+                nConst.listFileLocal.Add(selectedFilePath);
                 _logger.Info("END Chọn file thành công: ");
                 return response;
             }
