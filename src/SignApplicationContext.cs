@@ -17,6 +17,12 @@ namespace dalbeLix
             using (frm_Waiting frm = new frm_Waiting(signHost.Start))
             {
                 frm.ShowDialog();
+                if (frm.Error != null)
+                {
+                    _logger.Error("START HOST", frm.Error);
+                    MessageBox.Show("Không khởi động được dịch vụ ký: " + frm.Error.Message);
+                    Environment.Exit(1);
+                }
             }
             _logger.Info("START HOST");
             trayIcon = new NotifyIcon()

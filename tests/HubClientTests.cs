@@ -1,4 +1,5 @@
 using dalbeLix.Certificates;
+using dalbeLix.Forms;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
@@ -71,6 +72,17 @@ namespace dalbeLix.Tests
             preflight.Headers.Add("Access-Control-Request-Method", "POST");
             preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
             return preflight;
+        }
+
+        [Fact]
+        public void Waiting_form_hands_a_failed_start_to_its_caller()
+        {
+            // The fixture's host holds port 32001, so a second start fails.
+            using (var waiting = new frm_Waiting(new SignHost().Start))
+            {
+                waiting.ShowDialog();
+                Assert.NotNull(waiting.Error);
+            }
         }
 
         [Fact]

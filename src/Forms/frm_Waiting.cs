@@ -16,6 +16,7 @@ namespace dalbeLix.Forms
         private Label lblProcess;
 
         public Action Worker { get; set; }
+        public Exception Error { get; set; }
 
         public frm_Waiting(Action worker)
         {
@@ -27,7 +28,7 @@ namespace dalbeLix.Forms
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            Task.Factory.StartNew(Worker).ContinueWith(t => { Close(); }, TaskScheduler.FromCurrentSynchronizationContext());
+            Task.Factory.StartNew(Worker).ContinueWith(t => { Error = t.Exception?.InnerException; Close(); }, TaskScheduler.FromCurrentSynchronizationContext());
         }
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
