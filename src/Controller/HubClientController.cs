@@ -139,7 +139,7 @@ namespace dalbeLix.Controller
             catch (Exception ex)
             {
                 _logger.Error("SignHash", ex);
-                result.message = ex.Message.ToString();
+                result.message = ex.Message;
                 result.status = 500;
                 result.data = null;
                 return result;
@@ -193,7 +193,7 @@ namespace dalbeLix.Controller
                     {
                         status = 301,
                         message = "Không tìm thấy chứng thư số với serinumber:" + signPdfRequest.serinumber,
-                    }; ;
+                    };
                 }
 
                 if (signPdfRequest.filePath != null && signPdfRequest.filePath != "")
@@ -247,8 +247,8 @@ namespace dalbeLix.Controller
                 return new SignPdfResponse()
                 {
                     status = 500,
-                    message = "Lỗi không xác định:" + ex.Message.ToString(),
-                }; ;
+                    message = "Lỗi không xác định:" + ex.Message,
+                };
             }
         }
 
@@ -297,7 +297,7 @@ namespace dalbeLix.Controller
                     {
                         status = 301,
                         message = "Không tìm thấy chứng thư số với serinumber:" + signOfficeRequest.serinumber,
-                    }; ;
+                    };
                 }
 
                 NEACSignLib.Office.OfficeSignature _officeSignature = new NEACSignLib.Office.OfficeSignature();
@@ -326,8 +326,8 @@ namespace dalbeLix.Controller
                 return new SignPdfResponse()
                 {
                     status = 500,
-                    message = "Lỗi không xác định:" + ex.Message.ToString(),
-                }; ;
+                    message = "Lỗi không xác định:" + ex.Message,
+                };
             }
         }
         [HttpPost]
@@ -377,7 +377,7 @@ namespace dalbeLix.Controller
                     {
                         status = 301,
                         message = "Không tìm thấy chứng thư số với serinumber:" + signXmlRequest.serinumber,
-                    }; ;
+                    };
                 }
                 DateTime dateTimeRequest = DateTime.Now;
                 string stateSource = signXmlRequest.dataBV[0];
@@ -411,8 +411,8 @@ namespace dalbeLix.Controller
                 return new SignPdfResponse()
                 {
                     status = 500,
-                    message = "Lỗi không xác định:" + ex.Message.ToString(),
-                }; ;
+                    message = "Lỗi không xác định:" + ex.Message,
+                };
             }
         }
 
