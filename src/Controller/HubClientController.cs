@@ -307,8 +307,8 @@ namespace dalbeLix.Controller
                 {
                     if (!nConst.listFileLocal.Contains(signOfficeRequest.filePath))
                         throw new Exception(nExceptions.InputFileNotSelected);
-                    string dataPdfBase64Read = Convert.ToBase64String(File.ReadAllBytes(signOfficeRequest.filePath));
-                    signOfficeRequest.dataFile = dataPdfBase64Read;
+                    string dataOfficeBase64Read = Convert.ToBase64String(File.ReadAllBytes(signOfficeRequest.filePath));
+                    signOfficeRequest.dataFile = dataOfficeBase64Read;
                 }
 
                 var bytesSigned = _officeSignature.ApplyDigitalSignature(Convert.FromBase64String(signOfficeRequest.dataFile));
