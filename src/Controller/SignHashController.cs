@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Reflection;
 using System.Web.Http.Cors;
 using System.Web.Http;
 
@@ -13,8 +11,6 @@ namespace dalbeLix.Controller
         [AcceptVerbs("GET", "POST")]
         public String Version()
         {
-            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            String version = versionInfo.FileVersion;
             return "3333333333333333";
         }
     }
